@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace FenroTor.Models
+{
+    public class ServerOnline
+    {
+        [JsonProperty("version")]
+        public string Online { get; set; }
+    }
+}
