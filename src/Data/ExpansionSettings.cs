@@ -11,5 +11,6 @@ namespace FenroTor.Data
         public string TorrentSavePath { get; set; } = string.Empty;
         public string VerifyTorrentUrl { get; set; } = string.Empty;
         public string CdnUrl { get; set; } = string.Empty;
+        public string DownloadUrl { get; set; } = string.Empty;
     }
 }

@@ -76,7 +76,7 @@ namespace FenroTor.Views
             ButtonPanel.Children.Add(l_Button);
         }
 
-        public static MessageBoxResult Show(string p_Title, string p_Value, MessageBoxButton p_Buttons, Window p_Owner = null)
+        public static MessageBoxResult Show(string p_Title, string p_Value, MessageBoxButton p_Buttons = MessageBoxButton.OK, Window p_Owner = null)
         {
             var l_MsgBox = new MsgBox(p_Title, p_Value, p_Buttons);
             if (p_Owner != null) 

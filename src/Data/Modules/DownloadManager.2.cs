@@ -1,4 +1,3 @@
-using FenroTor.Data.Settings;
 using FenroTor.Helpers;
 using FenroTor.Models;
 using Newtonsoft.Json;
@@ -15,29 +14,11 @@ namespace FenroTor.Data.Modules
 {
     internal partial class DownloadManager
     {
-        private static readonly Lazy<DownloadManager> _instance =
-            new Lazy<DownloadManager>(() => new DownloadManager());
-
-        public static DownloadManager Instance => _instance.Value;
-
         // Constants
         private const int _bufferSize = 16 * 1024;
-        private const int _progressIntervalMs = 50;
 
         // State
-        public string StatusText { get; private set; } = string.Empty;
-        public bool IsDownloading { get; private set; }
-        public double ProgressPercent { get; private set; }
-        public long BytesReceived { get; private set; }
-        public long TotalBytes { get; private set; }
         public double DownloadSpeed { get; private set; }
-
-        // Events
-        public event Action<DownloadManager> ProgressChanged;
-        public event Action<DownloadManager, bool, string> Completed; // success, errorMessage
-
-        private CancellationTokenSource _cts;
-        private DateTime _lastProgressRaise = DateTime.MinValue;
 
         #region Public API
         public async Task StartAsync(string p_DownloadUrl, string p_TargetFolder, string p_ExpansionKey)
@@ -138,12 +119,6 @@ namespace FenroTor.Data.Modules
             }
         }
 
-        public void Cancel()
-        {
-            if (IsDownloading)
-                _cts?.Cancel();
-        }
-
         /// <summary>
         /// Called on application startup — checks if a download was interrupted and resumes it.
         /// </summary>
@@ -234,7 +209,7 @@ namespace FenroTor.Data.Modules
                             if (l_ExpectedTotal > 0)
                                 ProgressPercent = Math.Round((double)l_TotalWritten / l_ExpectedTotal * 100.0, 1);
 
-                            // Calculate speed every ~250 ms
+                            // Calculate speed every ~500 ms
                             if (l_MsSinceLastCheck >= _progressIntervalMs * 5)
                             {
                                 DownloadSpeed = l_SpeedBytesSinceLastCheck / (l_MsSinceLastCheck / 1000.0);
@@ -264,34 +239,36 @@ namespace FenroTor.Data.Modules
 
             return l_TotalWritten;
         }
+
+        /// <summary>The file name in the URL's last path segment, unescaped.</summary>
+        private static string SplitFileName(string p_Url)
+        {
+            return Uri.UnescapeDataString(Path.GetFileName(new Uri(p_Url).AbsolutePath));
+        }
+
+        /// <summary>Only a .zip counts, the one archive ZipFile opens.</summary>
+        private static bool IsArchive(string p_FileName)
+        {
+            return p_FileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
+        }
         #endregion
 
         #region Post Processing
+        private static void ExtractArchive(string p_ArchivePath, string p_TargetFolder)
+        {
+            using (ZipArchive l_Archive = ZipFile.OpenRead(p_ArchivePath))
+            {
+                foreach (ZipArchiveEntry l_Entry in l_Archive.Entries)
+                    ExtractEntry(l_Entry, p_TargetFolder);
+            }
+        }
+
         private void ClearPendingDownload(string p_ExpansionKey)
         {
             ExpansionSettings l_Settings = ExpansionWorker.Instance.GetSettings(p_ExpansionKey);
 
             l_Settings.DownloadUrl = string.Empty;
             ExpansionWorker.Instance.SaveSettings();
-        }
-        #endregion
-
-        #region Progress Reporting
-        /// <summary>
-        /// Raises ProgressChanged at most once per _progressIntervalMs, unless forced.
-        /// </summary>
-        private void RaiseProgress(bool p_Force)
-        {
-            DateTime now = DateTime.UtcNow;
-
-            if (!p_Force)
-            {
-                if ((now - _lastProgressRaise).TotalMilliseconds < _progressIntervalMs)
-                    return;
-            }
-
-            _lastProgressRaise = now;
-            ProgressChanged?.Invoke(this);
         }
         #endregion
     }

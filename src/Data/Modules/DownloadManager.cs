@@ -11,7 +11,7 @@ namespace FenroTor.Data.Modules
     /// Singleton, with one download at a time, guarded by IsDownloading. Listeners read the
     /// progress properties on each ProgressChanged.
     /// </summary>
-    class DownloadManager
+    partial class DownloadManager
     {
         private static readonly Lazy<DownloadManager> _instance = new Lazy<DownloadManager>(() => new DownloadManager());
         public static DownloadManager Instance => _instance.Value;

@@ -20,7 +20,9 @@ namespace FenroTor.Data.Modules
             _messageHeader = p_Header;
             _hidden = p_Hidden;
         }
-        public LogMessage(LogTypes p_LogType, string p_Data, bool p_Hidden)
+        // AddHeaderTime and batchIt need no work of their own: the Logger stamps the time on
+        // every line and queues every line for its next save.
+        public LogMessage(LogTypes p_LogType, string p_Data, bool p_Hidden = false, bool AddHeaderTime = false, bool batchIt = false)
         {
             _logType = p_LogType;
             _logData = p_Data;

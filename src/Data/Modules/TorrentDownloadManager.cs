@@ -1,4 +1,3 @@
-using FenroTor.Data.Settings;
 using FenroTor.Helpers;
 using MonoTorrent;
 using MonoTorrent.Client;
