@@ -83,10 +83,14 @@ namespace MonoTorrent.Client
                 State = Complete ? TorrentState.Seeding : TorrentState.Downloading;
         }
 
-        public Task StopAsync()
+        /// <summary>
+        /// Returns to its caller before the stop completes, as the engine's own loop does, and
+        /// only then sets Stopped.
+        /// </summary>
+        public async Task StopAsync()
         {
+            await Task.Yield();
             State = TorrentState.Stopped;
-            return Task.CompletedTask;
         }
 
         /// <summary>Records the peer and connects to nothing. False when it was known already.</summary>
