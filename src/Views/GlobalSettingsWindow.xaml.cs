@@ -6,7 +6,8 @@ namespace FenroTor.Views
 {
     /// <summary>
     /// The launcher's settings: download speed limit, log, launcher language, and deleting the
-    /// client of one expansion. Nothing is written until Save.
+    /// client of one expansion. The speed limit, log and language fields are written on Save;
+    /// Delete acts at once after its confirmation, and Cancel does not undo it.
     /// </summary>
     public partial class GlobalSettingsWindow : Window
     {
