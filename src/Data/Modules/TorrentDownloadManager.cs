@@ -458,8 +458,10 @@ namespace FenroTor.Data.Modules
 
                 Logger.Instance.Log(new LogMessage(LogTypes.Log, $"TorrentDM. Resuming download for {l_Entry.Key}: {l_Settings.TorrentUrl}", AddHeaderTime: true));
 
+                // GameFolder already names the torrent's own folder, so without a save path the
+                // download goes to its parent, where the partial data lies, as VerifyAsync reads it.
                 string l_DownloadDir = string.IsNullOrEmpty(l_Settings.TorrentSavePath)
-                    ? l_Settings.GameFolder
+                    ? Directory.GetParent(l_Settings.GameFolder)?.FullName ?? l_Settings.GameFolder
                     : l_Settings.TorrentSavePath;
 
                 await StartAsync(l_Settings.TorrentUrl, l_DownloadDir, l_Entry.Key);
