@@ -16,6 +16,8 @@ namespace FenroTor.Views
     {
         private static readonly string _updaterDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         private const string _updaterUrl = "https://cdn.teltatro.example/launcher/DUpdater.zip";
+        // Set once the updater runs and shutdown is asked for, so the start goes no further.
+        private bool _updaterLaunched;
 
         public Loader()
         {
@@ -34,6 +36,8 @@ namespace FenroTor.Views
                 InitializeLogger();
                 await InitializeLocalizationAsync();
                 await CheckForUpdatesAsync();
+                if (_updaterLaunched)
+                    return;
                 await InitializeNews();
                 StartMainWindow();
             }
@@ -132,6 +136,7 @@ namespace FenroTor.Views
                 CacheManager.Instance.ClearCache();
 
                 Logger.Instance.Log(new LogMessage(LogTypes.Log, "Loader. Updater launched, shutting down."));
+                _updaterLaunched = true;
                 Application.Current.Shutdown();
             }
             catch (Exception ex)
