@@ -1047,9 +1047,10 @@ namespace FenroTor
                 return;
             }
 
-            // A paused CDN download has IsDownloading false, so a non-empty CdnUrl also routes the
-            // cancel to the CDN manager.
-            if (CdnDownloadManager.Instance.IsDownloading || !string.IsNullOrEmpty(ExpansionWorker.Instance.GetSettings(_currentExpansionKey).CdnUrl))
+            // A running download is cancelled whichever tab is shown, and its manager removes the
+            // files of the expansion it runs for. With none running, a paused CDN download
+            // (IsDownloading false) is told by a non-empty CdnUrl.
+            if (CdnDownloadManager.Instance.IsDownloading || (!TorrentDownloadManager.Instance.IsDownloading && !string.IsNullOrEmpty(ExpansionWorker.Instance.GetSettings(_currentExpansionKey).CdnUrl)))
             {
                 CdnDownloadManager.Instance.CancelAsync(_currentExpansionKey);
             }

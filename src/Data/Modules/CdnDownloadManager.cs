@@ -68,6 +68,8 @@ namespace FenroTor.Data.Modules
 
     private CancellationTokenSource _cts;
     private bool _discardRequested;
+    // The expansion the current or last run is for, whose install a cancel removes.
+    private string _expansionKey;
     /// <summary>
     /// Updated by several workers at once, so it is only touched through Interlocked.
     /// </summary>
@@ -188,7 +190,7 @@ namespace FenroTor.Data.Modules
 
     /// <summary>
     /// Stops an install or a verify and, for an install, deletes the game folder so a
-    /// later run starts from scratch.
+    /// later run starts from scratch. A running install is removed for the expansion it runs for.
     /// </summary>
     public async Task CancelAsync(string p_ExpansionKey)
     {
@@ -203,6 +205,7 @@ namespace FenroTor.Data.Modules
       {
         // Tells RunAsync to skip the paused state, since the install is about to be removed.
         _discardRequested = true;
+        p_ExpansionKey = _expansionKey;
         _cts?.Cancel();
         await _runTask;
         _discardRequested = false;
@@ -253,6 +256,7 @@ namespace FenroTor.Data.Modules
     private async Task RunAsync(string p_ExpansionKey, bool p_Verify)
     {
       _cts = new CancellationTokenSource();
+      _expansionKey = p_ExpansionKey;
       CancellationToken l_Token = _cts.Token;
       IsDownloading = true;
       IsVerifying = p_Verify;

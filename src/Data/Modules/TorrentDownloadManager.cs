@@ -50,6 +50,8 @@ namespace FenroTor.Data.Modules
         private TorrentManager       _torrentManager;
         private Timer                _progressTimer;
         private CancellationTokenSource _cts;
+        // The expansion the current or last run is for, whose files a cancel removes.
+        private string _expansionKey;
         // Last speed limit applied to the engine; the progress timer picks up changes on its
         // next tick without restarting the engine.
         private int                  _appliedSpeedLimitKb = -1;
@@ -160,6 +162,7 @@ namespace FenroTor.Data.Modules
             }
 
             _cts = new CancellationTokenSource();
+            _expansionKey = p_ExpansionKey;
             IsDownloading = true;
             IsVerifying = p_Verify;
             IsPaused = false;
@@ -470,9 +473,10 @@ namespace FenroTor.Data.Modules
         }
 
         /// <summary>
-        /// Stops the running download and removes the partial files so nothing half-downloaded
-        /// is left behind. The engine is torn down before the cleanup so its file handles are
-        /// released. A verify run is only stopped, never discarded.
+        /// Stops the running download and removes its partial files, those of the expansion it
+        /// runs for, so nothing half-downloaded is left behind. The engine is torn down before
+        /// the cleanup so its file handles are released. A verify run is only stopped, never
+        /// discarded.
         /// </summary>
         public async Task CancelAsync(string p_ExpansionKey)
         {
@@ -485,7 +489,7 @@ namespace FenroTor.Data.Modules
 
             if (IsDownloading)
             {
-                await StopInternalAsync(p_Discard: true, p_ExpansionKey);
+                await StopInternalAsync(p_Discard: true, _expansionKey);
                 return;
             }
 
