@@ -64,10 +64,11 @@ namespace FenroTor.Data.Modules
                 {
                     l_TotalWritten = await DownloadFileAsync(actualUrl, l_DestinationFile);
                 }
-                catch (Exception downloadError) when (actualUrl != p_DownloadUrl)
+                catch (Exception downloadError) when (actualUrl != p_DownloadUrl && !_cts.IsCancellationRequested)
                 {
                     // If URL was resolved (e.g. via url.txt) and the URL itself is broken (404),
-                    // try falling back to the original source URL.
+                    // try falling back to the original source URL. A cancel is not a failure and
+                    // goes on to the cancelled state.
                     Logger.Instance.Log(new LogMessage(LogTypes.Warning, $"DownloadManager. Resolved URL failed ({downloadError.Message}), falling back to original URL: {p_DownloadUrl}", AddHeaderTime: true));
 
                     StatusText = Localization.GetLocalizedStr("DmStatusDownloading");
@@ -182,8 +183,12 @@ namespace FenroTor.Data.Modules
 
                     using (WebResponse l_Response = await l_Request.GetResponseAsync())
                     using (Stream l_ResponseStream = l_Response.GetResponseStream())
-                    using (FileStream l_FileStream = new FileStream(p_DestinationFile, l_TotalWritten > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, _bufferSize, true))
+                    using (FileStream l_FileStream = new FileStream(p_DestinationFile, l_TotalWritten > 0 && ((HttpWebResponse)l_Response).StatusCode == HttpStatusCode.PartialContent ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, _bufferSize, true))
                     {
+                        // Only a 206 goes on from the partial data. A server that ignores the range
+                        // sends the whole file again, which replaces it.
+                        if (((HttpWebResponse)l_Response).StatusCode != HttpStatusCode.PartialContent)
+                            l_TotalWritten = 0;
                         long l_ContentLength = l_Response.ContentLength;
                         long l_ExpectedTotal = l_ContentLength > 0 ? l_TotalWritten + l_ContentLength : TotalBytes;
                         TotalBytes = l_ExpectedTotal;
