@@ -777,12 +777,18 @@ namespace FenroTor.Data.Modules
               using (Stream l_Stream = await l_Response.Content.ReadAsStreamAsync())
               {
                 // Length is unknown for a loose file without Content-Length, so the body is
-                // buffered whole.
+                // buffered whole. The stall timer restarts after every read here too.
                 if (l_Expected < 0)
                 {
                   using (MemoryStream l_Unknown = new MemoryStream())
                   {
-                    await l_Stream.CopyToAsync(l_Unknown, 81920, l_Stall.Token);
+                    byte[] l_Chunk = new byte[81920];
+                    int l_Got;
+                    while ((l_Got = await l_Stream.ReadAsync(l_Chunk, 0, l_Chunk.Length, l_Stall.Token)) > 0)
+                    {
+                      l_Unknown.Write(l_Chunk, 0, l_Got);
+                      l_Stall.CancelAfter(_stallTimeoutMs);
+                    }
                     return new ArraySegment<byte>(l_Unknown.ToArray());
                   }
                 }
