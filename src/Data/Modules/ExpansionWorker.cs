@@ -424,7 +424,13 @@ namespace FenroTor.Data.Modules
                     // Without EnableRaisingEvents the Exited handler never runs, and the entry
                     // would stay until IsRunning sees the process has exited.
                     l_Process.EnableRaisingEvents = true;
-                    l_Process.Exited += (p_Sender, p_EventArgs) => { this.Forget(p_ExpansionKey); };
+                    // The handler drops only this launch's own entry, so a later launch stays
+                    // tracked, and disposes this process even when a later launch replaced it.
+                    l_Process.Exited += (p_Sender, p_EventArgs) =>
+                    {
+                        ((ICollection<KeyValuePair<string, Process>>)_running).Remove(new KeyValuePair<string, Process>(p_ExpansionKey, l_Process));
+                        l_Process.Dispose();
+                    };
                     _running[p_ExpansionKey] = l_Process;
                 }
 
