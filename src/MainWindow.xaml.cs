@@ -776,8 +776,9 @@ namespace FenroTor
                     Logger.Instance.Log(new LogMessage(LogTypes.Debug, "MainWindow. Disk usage failed: " + l_Exception.Message, batchIt: true));
                 }
 
-                // Labels may only be set on the UI thread, hence the dispatch back.
-                Dispatcher.InvokeAsync(() => DiskUsageText.Text = DownloadManager.FormatSize(l_Bytes));
+                // Labels may only be set on the UI thread, hence the dispatch back. A walk for a
+                // folder no longer shown leaves the label alone.
+                Dispatcher.InvokeAsync(() => { if (p_Folder == _diskUsageFolder) DiskUsageText.Text = DownloadManager.FormatSize(l_Bytes); });
             });
         }
 
