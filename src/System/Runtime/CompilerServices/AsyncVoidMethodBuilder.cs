@@ -1,4 +1,5 @@
 using System.Runtime.ExceptionServices;
+using System.Threading;
 
 namespace System.Runtime.CompilerServices
 {
@@ -15,10 +16,18 @@ namespace System.Runtime.CompilerServices
         public static AsyncVoidMethodBuilder Create() => default;
 
         /// <summary>
-        /// Empty: an exception escaping an async void method built with this type is dropped here,
-        /// not rethrown or reported anywhere.
+        /// An exception escaping an async void method is rethrown on the synchronization context
+        /// the method ran on, or on the thread pool without one, as from a synchronous handler.
         /// </summary>
-        public void SetException(Exception e) { }
+        public void SetException(Exception e)
+        {
+            ExceptionDispatchInfo info = ExceptionDispatchInfo.Capture(e);
+            SynchronizationContext context = SynchronizationContext.Current;
+            if (context != null)
+                context.Post(state => ((ExceptionDispatchInfo)state).Throw(), info);
+            else
+                ThreadPool.QueueUserWorkItem(state => ((ExceptionDispatchInfo)state).Throw(), info);
+        }
 
         //
         // Summary:
