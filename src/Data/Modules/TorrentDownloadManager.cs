@@ -627,8 +627,9 @@ namespace FenroTor.Data.Modules
         #region Progress
         private void UpdateProgress()
         {
+            // A tick after the run has set its final status leaves that status alone.
             TorrentManager? l_Manager = _torrentManager;
-            if (l_Manager == null)
+            if (l_Manager == null || !IsDownloading)
                 return;
 
             // DataBytesReceived counts payload bytes only.
