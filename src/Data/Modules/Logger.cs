@@ -27,11 +27,12 @@ namespace FenroTor.Data.Modules
         //CONSTRUCTORS
         private Logger()
         {
-            CreateLogFolder();
-
             _saveTimer = new Timer(1000 * 60);
             _saveTimer.Elapsed += (p_Sender, p_EventArgs) => Task.Run(()=> SaveLog(true));
             _saveTimer.Start();
+
+            // After the timer exists, so a folder that cannot be made stops it.
+            CreateLogFolder();
         }
 
         //PUBLIC STATIC
@@ -65,6 +66,9 @@ namespace FenroTor.Data.Modules
         }
         public async Task SaveLog(bool p_Async)
         {
+            if (_disposed)
+                return;
+
             if (p_Async)
             {
                 // Fire and forget behavior - skip if already saving to avoid lock contention
