@@ -6,7 +6,7 @@ namespace FenroTor.Helpers
         {
             // The expansion whose archive download DownloadManager.ResumeAsync picks up again;
             // the key ExpansionRegistry holds it under.
-            public const string GTA_V_EXPS_CHI = "TabWOD";
+            public const string TAB_WOD = "TabWOD";
         }
 
         internal static class DMConstants

@@ -125,14 +125,14 @@ namespace FenroTor.Data.Modules
         /// </summary>
         public async Task ResumeAsync()
         {
-            ExpansionSettings l_Settings = ExpansionWorker.Instance.GetSettings(Constants.Keys.GTA_V_EXPS_CHI);
+            ExpansionSettings l_Settings = ExpansionWorker.Instance.GetSettings(Constants.Keys.TAB_WOD);
 
             if (string.IsNullOrEmpty(l_Settings.DownloadUrl) || string.IsNullOrEmpty(l_Settings.GameFolder))
                 return;
 
             Logger.Instance.Log(new LogMessage(LogTypes.Log, $"DownloadManager. Resuming download: {l_Settings.DownloadUrl}", AddHeaderTime: true));
 
-            await StartAsync(l_Settings.DownloadUrl, l_Settings.GameFolder, Constants.Keys.GTA_V_EXPS_CHI);
+            await StartAsync(l_Settings.DownloadUrl, l_Settings.GameFolder, Constants.Keys.TAB_WOD);
         }
 
         #endregion
