@@ -128,16 +128,16 @@ namespace FenroTor.Data.Modules
         // Returns the key of a "SET key "value"" line, or null if the line isn't a SET command.
         private static string ParseKey(string p_Line)
         {
-            // An empty char array trims whitespace, so indented lines still match, and so does
-            // "set" in any case.
-            string l_Trimmed = p_Line.TrimStart(Array.Empty<char>());
+            // Leading whitespace is trimmed, so indented lines still match, and so does "set" in
+            // any case.
+            string l_Trimmed = p_Line.TrimStart();
 
             if (!l_Trimmed.StartsWith("SET ", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
 
-            string l_Rest = l_Trimmed.Substring(4).TrimStart(Array.Empty<char>());
+            string l_Rest = l_Trimmed.Substring(4).TrimStart();
             int l_DelimIdx = l_Rest.IndexOf(' ');
 
             // With no space after the key (e.g. "SET textLocale" alone) there is no value, so the
