@@ -113,7 +113,7 @@ namespace FenroTor.Data.Casc
         public void Flush()
         {
             _writer?.Flush(true);
-            bool first = false;
+            bool wroteIndex = false;
             for (int bucket = 0; bucket < 16; bucket++)
             {
                 if (!_dirty[bucket]) continue;
@@ -122,9 +122,9 @@ namespace FenroTor.Data.Casc
                 if (!_ownsVersion[bucket]) { _versions[bucket]++; _ownsVersion[bucket] = true; }
                 WriteIdx(bucket);
                 _dirty[bucket] = false;
-                first = true;
+                wroteIndex = true;
             }
-            if (first) DropShmem();
+            if (wroteIndex) DropShmem();
             UnflushedBytes = 0;
         }
 
@@ -238,15 +238,15 @@ namespace FenroTor.Data.Casc
         {
             List<KeyValuePair<Key16, IdxEntry>> entries = new List<KeyValuePair<Key16, IdxEntry>>(_buckets[p_Bucket]);
             entries.Sort((p_A, p_B) => CompareKeys(p_A.Key, p_B.Key));
-            byte[] unknown = { 7, 0, (byte)p_Bucket, 0, 4, 5, 9, (byte)_headerSize, 0, 0, 0, 0, 0x40, 0, 0, 0 };
+            byte[] header = { 7, 0, (byte)p_Bucket, 0, 4, 5, 9, (byte)_headerSize, 0, 0, 0, 0, 0x40, 0, 0, 0 };
             int size = entries.Count * 18;
             int end = 40 + size;
             byte[] file = new byte[((end + 0xFFFF) & ~0xFFFF) + 0x10000];
             uint pc = 0, pb = 0;
-            Tact.HashLittle2(unknown, 0, unknown.Length, ref pc, ref pb);
-            BitConverter.GetBytes(unknown.Length).CopyTo(file, 0);
+            Tact.HashLittle2(header, 0, header.Length, ref pc, ref pb);
+            BitConverter.GetBytes(header.Length).CopyTo(file, 0);
             BitConverter.GetBytes(pc).CopyTo(file, 4);
-            unknown.CopyTo(file, 8);
+            header.CopyTo(file, 8);
             int at = 40;
             foreach (KeyValuePair<Key16, IdxEntry> entry in entries)
             {
