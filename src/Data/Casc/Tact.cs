@@ -259,8 +259,8 @@ namespace FenroTor.Data.Casc
             List<DownloadEntry> result = new List<DownloadEntry>();
             for (int index = 0; index < entryCount; index++)
             {
-                int at2 = 11 + index * entrySize;
-                int priority = (sbyte)p_Manifest[at2 + keyBytes + 5];
+                int entryAt = 11 + index * entrySize;
+                int priority = (sbyte)p_Manifest[entryAt + keyBytes + 5];
                 if (priority > p_MaxPriority) continue;
                 if (alternateMask >= 0 && HasBit(p_Manifest, alternateMask, index)) continue;
                 bool wanted = true;
@@ -271,8 +271,8 @@ namespace FenroTor.Data.Casc
                 if (!wanted) continue;
                 result.Add(new DownloadEntry
                 {
-                    EKey = new Key16(p_Manifest, at2),
-                    Size = ReadUInt40BE(p_Manifest, at2 + keyBytes),
+                    EKey = new Key16(p_Manifest, entryAt),
+                    Size = ReadUInt40BE(p_Manifest, entryAt + keyBytes),
                     Priority = priority,
                 });
             }
