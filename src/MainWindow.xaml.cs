@@ -801,8 +801,6 @@ namespace FenroTor
                     continue;
                 }
 
-                ExpansionFlags l_Captured = l_Flag;
-
                 StackPanel l_Content = new StackPanel { Orientation = Orientation.Horizontal };
                 l_Content.Children.Add(MakeIcon(GetServiceIconKey(l_Flag), 17, 1.6, null));
 
@@ -824,7 +822,7 @@ namespace FenroTor
                 };
                 // The key is read at click time, not at build time. The rows are rebuilt on every
                 // refresh anyway.
-                l_Button.Click += (p_Sender, p_Args) => ExpansionWorker.Instance.ExecuteButton(_currentExpansionKey, l_Captured, this);
+                l_Button.Click += (p_Sender, p_Args) => ExpansionWorker.Instance.ExecuteButton(_currentExpansionKey, l_Flag, this);
 
                 ServiceButtonsPanel.Children.Add(l_Button);
             }
