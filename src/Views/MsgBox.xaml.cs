@@ -52,9 +52,7 @@ namespace FenroTor.Views
         {
             for (int i = 0; i < p_Buttons.Length; i++)
             {
-                string l_Button = p_Buttons[i];
-                MessageBoxResult l_MessageBoxResult = (MessageBoxResult)(i + 1);
-                CreateButton(l_Button, l_MessageBoxResult);
+                CreateButton(p_Buttons[i], (MessageBoxResult)(i + 1));
             }
         }
 
