@@ -73,7 +73,7 @@ namespace System.Runtime.CompilerServices
         //
         //   stateMachine:
         //     The state machine.
-        public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine) where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine => ReusableTaskMethodBuilderCore.AwaitOnCompleted(ref awaiter, ref stateMachine);
+        public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine) where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine => AsyncMethodBuilderCore.AwaitOnCompleted(ref awaiter, ref stateMachine);
 
         //
         // Summary:
@@ -92,6 +92,6 @@ namespace System.Runtime.CompilerServices
         //
         //   stateMachine:
         //     The state machine.
-        public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine) where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine => ReusableTaskMethodBuilderCore.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+        public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine) where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine => AsyncMethodBuilderCore.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
     }
 }

@@ -4,7 +4,7 @@ namespace System.Runtime.CompilerServices
     /// Schedules the state machine of an async void method built with <see cref="AsyncVoidMethodBuilder"/>
     /// to go on when its awaiter completes.
     /// </summary>
-    internal static class ReusableTaskMethodBuilderCore
+    internal static class AsyncMethodBuilderCore
     {
         public static void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine) where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine => awaiter.OnCompleted(stateMachine.MoveNext);
 
